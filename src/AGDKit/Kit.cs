@@ -31,7 +31,7 @@ namespace AGDKit
         public static void Try(string name, Action action)
         {
             try { action(); }
-            catch (Exception e) { Error(name + " failed: " + e); }
+            catch (Exception e) { Error(name + " failed: " + e.GetType().Name + ": " + e.Message); }
         }
 
         public static void OnShutdown(Action callback) { _onShutdown.Add(callback); }
