@@ -69,5 +69,80 @@ namespace Tests
             Assert.Empty(DraftFlow.Wins);
             Assert.Contains(States(next).Values, s => s.OnEnter.Target is DraftRunner);
         }
+
+        [Fact]
+        public void WinnersSitOutAndFewestWinsPickFirst()
+        {
+            Start(new[] { "A", "B", "C", "D" });
+            Host.PickAfter = 0.5f;
+            Host.PlayRound(new[] { "B", "B" });
+            Assert.Equal(1, DraftFlow.Wins[Host.Player("B")]);
+            Host.PlayRound(new string[0]);
+            Assert.Equal(2, DraftFlow.History.Count);
+            Assert.StartsWith("round 1: winners [B] sit out, pick order [", DraftFlow.History[0]);
+            Assert.DoesNotContain("B", DraftFlow.History[0].Split('[').Last());
+            Assert.EndsWith(", B]", DraftFlow.History[1]);
+        }
+
+        [Fact]
+        public void ChaosNobodyLeftOrADisabledDraftKeepTheVanillaPhase()
+        {
+            Start(Abc, chaos: true);
+            OpenCards();
+            Assert.Equal(Abc, Unfinished());
+            Start(Abc);
+            OpenCards("A", "B", "C");
+            Assert.Contains("nobody left to pick (3 winner(s))", Log.ToString());
+            DraftFlow.Enabled = false;
+            try
+            {
+                Start(Abc);
+                OpenCards();
+                Assert.Equal(Vanilla, Handlers());
+                Assert.Equal(Abc, Unfinished());
+            }
+            finally { DraftFlow.Enabled = true; }
+            Assert.Empty(DraftFlow.History);
+        }
+
+        [Fact]
+        public void OnlyTheCurrentPickerIsUnfinishedAndEachTurnHasItsOwnScene()
+        {
+            Start(Abc);
+            OpenCards();
+            PlayerController first = DraftFlow.Current, other = Host.Player(first.name == "A" ? "B" : "A");
+            Assert.Equal(new[] { first.name }, Unfinished());
+            other.FinishedPerkSelection.Value = false;
+            Host.Run(0.3f);
+            Assert.Equal(new[] { first.name }, Unfinished());
+
+            DefaultPerkSelectionController scene = Object.FindAnyObjectByType<DefaultPerkSelectionController>();
+            first.FinishedPerkSelection.Value = true;
+            Host.Run(0.1f);
+            Assert.True(scene == null);
+            Assert.NotNull(Object.FindAnyObjectByType<DefaultPerkSelectionController>());
+            Assert.Equal(2, DraftFlow.Turn);
+            Assert.Equal(new[] { DraftFlow.Current.name }, Unfinished());
+            Assert.NotEqual(first, DraftFlow.Current);
+            Assert.Equal(1, Host.Manager.RoundNumber.Value);
+
+            Host.PickAfter = 0f;
+            Host.Run(1f);
+            Assert.Contains("draft done after 3 turn(s)", Log.ToString());
+            Assert.Equal(DisputeRoundState.WaitingForOpponent, Host.Manager.RoundState.Value);
+            Assert.Equal(2, Host.Manager.RoundNumber.Value);
+        }
+
+        [Fact]
+        public void APickerWhoLeftIsSkipped()
+        {
+            Start(Abc);
+            OpenCards();
+            Host.Leaves = DraftFlow.Queue[0].name;
+            Host.PickAfter = 0f;
+            Host.Run(1f);
+            Assert.Contains("skipping a picker that left", Log.ToString());
+            Assert.Contains("draft done after 2 turn(s)", Log.ToString());
+        }
     }
 }
