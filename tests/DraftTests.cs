@@ -144,5 +144,80 @@ namespace Tests
             Assert.Contains("skipping a picker that left", Log.ToString());
             Assert.Contains("draft done after 2 turn(s)", Log.ToString());
         }
+
+        [Fact]
+        public void TheCountdownIsStretchedToTheTurn()
+        {
+            Start(Abc, cards: 3);
+            OpenCards();
+            Assert.InRange(Countdown(), 34.9f, 35f);
+        }
+
+        [Fact]
+        public void OptionsArePinnedAndReReadAndARightCountdownIsLeftAlone()
+        {
+            Start(Abc);
+            OpenCards();
+            Assert.DoesNotContain("pick timer", Log.ToString());
+            Options("pick_seconds = 120\nextra_seconds = -5\n");
+            Start(Abc, cards: 2);
+            OpenCards();
+            Assert.InRange(Countdown(), 89.9f, 90f);
+            Options("pick_seconds = 20\n");
+            DraftFlow.Current.FinishedPerkSelection.Value = true;
+            Host.Run(0.1f);
+            Assert.InRange(Countdown(), 29.9f, 30f);
+        }
+
+        [Fact]
+        public void ATurnPastItsLengthAndGraceAbandonsTheDraft()
+        {
+            Start(Abc);
+            OpenCards();
+            Host.Run(15f + 30f - 0.5f);
+            Assert.True(DraftFlow.Active);
+            Host.Run(1f);
+            Assert.False(DraftFlow.Active);
+            Assert.Contains("draft abandoned: turn 1 of 3", Log.ToString());
+            Assert.Equal(DisputeRoundState.WaitingForOpponent, Host.Manager.RoundState.Value);
+        }
+
+        // Opens a turn and has a player who is not picking grab the first card.
+        private (PlayerPerkChooser, ChoiceUI) GrabOutOfTurn()
+        {
+            Start(Abc);
+            OpenCards();
+            PlayerPerkChooser chooser = Object.FindObjectsByType<PlayerPerkChooser>(FindObjectsSortMode.None)
+                .First(c => c.PlayerController.Value != DraftFlow.Current);
+            ChoiceUI card = Object.FindAnyObjectByType<DefaultPerkSelectionController>().Choices[0];
+            chooser.Grab(card);
+            return (chooser, card);
+        }
+
+        [Fact]
+        public void AChooserOutOfTurnIsHiddenDropsItsCardAndIsDespawned()
+        {
+            (PlayerPerkChooser chooser, ChoiceUI card) = GrabOutOfTurn();
+            Host.Frame();
+            Assert.Equal(0f, chooser.GetComponent<CanvasGroup>().alpha);
+            Assert.Null(Reflect.Get<ChoiceUI>(chooser, "activelyHeldChoice"));
+            Assert.Null(Reflect.Get<PlayerPerkChooser>(card, "activelyGrabbedChooser"));
+            Host.Run(0.8f);
+            Assert.False(chooser == null);
+            Host.Run(0.3f);
+            Assert.True(chooser == null);
+            Assert.DoesNotContain(chooser, card.Hoverers);
+            Assert.Single(Object.FindObjectsByType<PlayerPerkChooser>(FindObjectsSortMode.None));
+        }
+
+        [Fact]
+        public void AClientEnforcesNothing()
+        {
+            (PlayerPerkChooser chooser, ChoiceUI card) = GrabOutOfTurn();
+            InstanceFinder.IsServerStarted = false;
+            Host.Run(1.5f);
+            Assert.False(chooser == null);
+            Assert.Same(card, Reflect.Get<ChoiceUI>(chooser, "activelyHeldChoice"));
+        }
     }
 }
