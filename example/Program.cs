@@ -64,14 +64,21 @@ namespace Example
             }, "Lantern raised");
             Console.WriteLine("after Anim.Override: Aim = " + Anim.Clip("Lantern", Anim.Slots.Aim) + ", Idle = " + Anim.Clip("Lantern", Anim.Slots.Idle));
 
+            var (spin, bob, material) = RunEffects(0.25f);
+            Console.WriteLine("after 0.25 s: spin rotation " + spin.transform.localRotation + ", bob position " + bob.transform.localPosition
+                + ", glow " + material.GetColor("_EmissionColor"));
+        }
+
+        /// <summary>Spin, Bob and Glow on three new objects, run for some seconds of frames.</summary>
+        public static (Spin, Bob, Material) RunEffects(float seconds)
+        {
             Spin spin = new GameObject("Spinner").AddComponent<Spin>();
             Bob bob = new GameObject("Bobber").AddComponent<Bob>();
             GameObject lamp = new GameObject("Lamp");
             Material material = lamp.AddComponent<Renderer>().material;
             lamp.AddComponent<Glow>();
-            Engine.Run(0.25f);
-            Console.WriteLine("after 0.25 s: spin rotation " + spin.transform.localRotation + ", bob position " + bob.transform.localPosition
-                + ", glow " + material.GetColor("_EmissionColor"));
+            Engine.Run(seconds);
+            return (spin, bob, material);
         }
     }
 }

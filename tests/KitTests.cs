@@ -52,12 +52,7 @@ namespace Tests
         [Fact]
         public void SpinBobAndGlowAnimateTheirObjects()
         {
-            Spin spin = new GameObject("Spinner").AddComponent<Spin>();
-            Bob bob = new GameObject("Bobber").AddComponent<Bob>();
-            GameObject lamp = new GameObject("Lamp");
-            Material material = lamp.AddComponent<Renderer>().material;
-            lamp.AddComponent<Glow>();
-            Engine.Run(0.25f);
+            var (spin, bob, material) = Example.Program.RunEffects(0.25f);
             Assert.Equal("(0.00, 0.71, 0.00, 0.71)", spin.transform.localRotation.ToString());
             Assert.Equal(0.05f * Mathf.Sin(Time.time * 1.5f * Mathf.PI * 2f), bob.transform.localPosition.y, 4);
             Assert.True(material.IsKeywordEnabled("_EMISSION"));
