@@ -53,5 +53,7 @@ namespace AGDKit
             float k = Mathf.Lerp(Min, Max, 0.5f + 0.5f * Mathf.Sin(Time.time * Frequency * Mathf.PI * 2f));
             _m.SetColor("_EmissionColor", Color * k);
         }
+        // The material copy is this component's own, so it goes with it.
+        private void OnDestroy() { if (_m != null) Destroy(_m); }
     }
 }

@@ -4,7 +4,8 @@
  * is made transparent. On the server during a draft, a chooser owned by anyone other than Current
  * drops its held card every frame. Once it has been out of turn for DespawnDelay, its hovers are
  * removed and it is despawned. The first time each chooser is seen out of turn is stored by
- * instance ID, and everything cached is cleared when the card phase ends.
+ * instance ID, dropped while it is the current picker's, and everything cached is cleared when
+ * the card phase ends.
  */
 using System.Collections.Generic;
 using AGD;
@@ -65,6 +66,7 @@ namespace GentlemensDraft
                 PlayerController owner = c.PlayerController.Value;
                 if (owner != null && (object)owner.FinishedPerkSelection != null && owner.FinishedPerkSelection.Value)
                     _groups[i].alpha = 0f; // hide the chooser of a player who has finished
+                if (owner != null && owner == DraftFlow.Current) _seen.Remove(c.GetInstanceID());
                 // Only choosers still spawned and owned by someone other than the current picker
                 // go on; the rest keep their normal behaviour.
                 if (!enforce || owner == null || owner == DraftFlow.Current || !c.IsSpawned) continue;
