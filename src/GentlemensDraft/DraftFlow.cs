@@ -236,8 +236,8 @@ namespace GentlemensDraft
             TurnSeconds = ComputeTurnSeconds();
             // Counts players still unfinished; after the loop this is 1 when Current is among the
             // server players.
-            int finished = sm.serverPlayers.Count(p => p != null && p.FinishedPerkSelection != null && !p.FinishedPerkSelection.Value);
-            Kit.Log("t=" + Time.time.ToString("0.0") + " turn " + Turn + "/" + TurnCount + ": " + Name(Current) + " picks (" + finished + " unfinished)");
+            int unfinished = sm.serverPlayers.Count(p => p != null && p.FinishedPerkSelection != null && !p.FinishedPerkSelection.Value);
+            Kit.Log("t=" + Time.time.ToString("0.0") + " turn " + Turn + "/" + TurnCount + ": " + Name(Current) + " picks (" + unfinished + " unfinished)");
         }
 
         // others can become unfinished again within a turn, so the runner rewrites this every 0.25 s
