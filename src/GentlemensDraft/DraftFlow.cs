@@ -97,7 +97,7 @@ namespace GentlemensDraft
             try
             {
                 SessionManager sm = SessionManager.Instance;
-                if (sm != null && (object)sm.CurrentGameCustomization != null && (object)sm.CurrentGameCustomization.Value != null)
+                if (sm != null && sm.CurrentGameCustomization != null && (object)sm.CurrentGameCustomization.Value != null)
                     cards = sm.CurrentGameCustomization.Value.perksPerRound;
             }
             catch (System.Exception) { }
@@ -228,7 +228,7 @@ namespace GentlemensDraft
             if (sm == null) return;
             foreach (Player.PlayerController p in sm.serverPlayers)
             {
-                if (p == null || (object)p.FinishedPerkSelection == null) continue;
+                if (p == null || p.FinishedPerkSelection == null) continue;
                 bool done = p != Current;
                 if (p.FinishedPerkSelection.Value != done) p.FinishedPerkSelection.Value = done;
             }

@@ -40,7 +40,7 @@ namespace GentlemensDraft
         private void LateUpdate()
         {
             DisputeManager dm = DisputeManager.Instance;
-            if (!DraftFlow.Enabled || dm == null || (object)dm.RoundState == null || dm.RoundState.Value != DisputeRoundState.PerkSelection)
+            if (!DraftFlow.Enabled || dm == null || dm.RoundState == null || dm.RoundState.Value != DisputeRoundState.PerkSelection)
             {
                 // Outside the card phase, the caches and first-seen times are dropped so the next
                 // phase starts fresh.
@@ -62,9 +62,9 @@ namespace GentlemensDraft
             for (int i = 0; i < _choosers.Length; i++)
             {
                 PlayerPerkChooser c = _choosers[i];
-                if (c == null || _groups[i] == null || (object)c.PlayerController == null) continue;
+                if (c == null || _groups[i] == null || c.PlayerController == null) continue;
                 PlayerController owner = c.PlayerController.Value;
-                if (owner != null && (object)owner.FinishedPerkSelection != null && owner.FinishedPerkSelection.Value)
+                if (owner != null && owner.FinishedPerkSelection != null && owner.FinishedPerkSelection.Value)
                     _groups[i].alpha = 0f; // hide the chooser of a player who has finished
                 if (owner != null && owner == DraftFlow.Current) _seen.Remove(c.GetInstanceID());
                 // Only choosers still spawned and owned by someone other than the current picker
@@ -100,7 +100,7 @@ namespace GentlemensDraft
                 // Hovers are removed from every card before the despawn, so no card keeps this
                 // chooser as a hoverer; any failure is only logged.
                 Game.DefaultPerkSelectionController ctrl = Object.FindAnyObjectByType<Game.DefaultPerkSelectionController>();
-                if (ctrl != null && (object)ctrl.Choices != null)
+                if (ctrl != null && ctrl.Choices != null)
                 {
                     foreach (ChoiceUI ui in ctrl.Choices)
                     {
