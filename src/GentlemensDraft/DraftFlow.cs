@@ -64,7 +64,7 @@ namespace GentlemensDraft
         /// Set at Begin and at each ApplyTurn; the runner measures a turn's overrun from here.
         /// </summary>
         public static float TurnStart;
-        public static float TurnSeconds = 15f;                 // the window the client timers show
+        public static float TurnSeconds = DefaultPickSeconds; // the window the client timers show
         /// <summary>
         /// A version number that can never match a real one would force the first read; -1 plays
         /// that role here.
