@@ -37,23 +37,23 @@ namespace AGDKit
         public float Min = 0.5f;
         public float Max = 2f;
         public float Frequency = 1f;
-        private Material _m;
+        private Material _material;
         private void Awake()
         {
             Renderer r = GetComponent<Renderer>();
             // Renderer.material gives this renderer its own material copy, so other objects
             // sharing the material don't glow.
-            if (r != null) { _m = r.material; _m.EnableKeyword("_EMISSION"); }
+            if (r != null) { _material = r.material; _material.EnableKeyword("_EMISSION"); }
         }
         private void Update()
         {
-            if (_m == null) return;
+            if (_material == null) return;
             // The sine term runs from 0 to 1, so k sweeps from Min to Max: with the defaults, from
             // 0.5 to 2 once per second.
             float k = Mathf.Lerp(Min, Max, 0.5f + 0.5f * Mathf.Sin(Time.time * Frequency * Mathf.PI * 2f));
-            _m.SetColor("_EmissionColor", Color * k);
+            _material.SetColor("_EmissionColor", Color * k);
         }
         // The material copy is this component's own, so it goes with it.
-        private void OnDestroy() { if (_m != null) Destroy(_m); }
+        private void OnDestroy() { if (_material != null) Destroy(_material); }
     }
 }
